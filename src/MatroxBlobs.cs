@@ -148,10 +148,10 @@ namespace MILBlobs
             MIL.MblobAllocFeatureList(MilSystem, ref MilBlobFeatureList);
 
             //Blob's parameters
-            MIL.MblobSelectFeature(MilBlobFeatureList, 1L); //label
+            MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_LABEL_VALUE);
             MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_AREA);
             MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_CENTER_OF_GRAVITY);
-            MIL.MblobSelectFeature(MilBlobFeatureList, 257L); //box
+            MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_BOX);
             MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_MAX_PIXEL);
             MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_MIN_PIXEL);
             MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_MEAN_PIXEL);
@@ -160,7 +160,7 @@ namespace MILBlobs
             // result. The run counts are read later only under the same flag.
             if (buildMask)
             {
-                MIL.MblobSelectFeature(MilBlobFeatureList, 55L); //runs
+                MIL.MblobSelectFeature(MilBlobFeatureList, MIL.M_NUMBER_OF_RUNS);
             }
 
             //Blob analysis allocation
@@ -168,9 +168,9 @@ namespace MILBlobs
 
             //Analysis of black regions
             if (!findBlack)
-                MIL.MblobControl(MilBlobResult, 4L, (MIL_INT)128);
+                MIL.MblobControl(MilBlobResult, MIL.M_FOREGROUND_VALUE, MIL.M_NONZERO);
             else
-                MIL.MblobControl(MilBlobResult, 4L, (MIL_INT)256);
+                MIL.MblobControl(MilBlobResult, MIL.M_FOREGROUND_VALUE, MIL.M_ZERO);
 
             //Calculating the blob features list
             MIL.MblobCalculate(MilBinImage, MilBinImage, MilBlobFeatureList, MilBlobResult);
@@ -197,7 +197,7 @@ namespace MILBlobs
                 YMin != null && YMax != null && MaxPixels != null && MinPixels != null && MeanPixels != null)
             {
                 //Getting the result of calculating the blob features list
-                MIL.MblobGetResult(MilBlobResult, 1L, Label);
+                MIL.MblobGetResult(MilBlobResult, MIL.M_LABEL_VALUE, Label);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_CENTER_OF_GRAVITY_X, CogX);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_CENTER_OF_GRAVITY_Y, CogY);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_AREA, Area);
@@ -206,13 +206,13 @@ namespace MILBlobs
                 MIL.MblobGetResult(MilBlobResult, MIL.M_BOX_X_MAX, XMax);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_BOX_Y_MIN, YMin);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_BOX_Y_MAX, YMax);
-                MIL.MblobGetResult(MilBlobResult, 549755813919L, MaxPixels);
-                MIL.MblobGetResult(MilBlobResult, 549755813918L, MinPixels);
+                MIL.MblobGetResult(MilBlobResult, MIL.M_MAX_PIXEL + MIL.M_TYPE_MIL_INT, MaxPixels);
+                MIL.MblobGetResult(MilBlobResult, MIL.M_MIN_PIXEL + MIL.M_TYPE_MIL_INT, MinPixels);
                 MIL.MblobGetResult(MilBlobResult, MIL.M_MEAN_PIXEL, MeanPixels);
 
                 if (buildMask)
                 {
-                    MIL.MblobGetResult(MilBlobResult, 55L, RunsAmount);
+                    MIL.MblobGetResult(MilBlobResult, MIL.M_NUMBER_OF_RUNS, RunsAmount);
                 }
             }
             else
@@ -260,7 +260,7 @@ namespace MILBlobs
 
                     // Runs are fetched by the blob's label, not by its index n. The three run
                     // arrays must already be sized to this blob's run count.
-                    MIL.MblobGetRuns(MilBlobResult, (MIL_INT)Label[n], 549755813888L, blobsRunsMIL_X[n], blobsRunsMIL_Y[n], blobsRuns_length[n]);
+                    MIL.MblobGetRuns(MilBlobResult, (MIL_INT)Label[n], MIL.M_TYPE_MIL_INT, blobsRunsMIL_X[n], blobsRunsMIL_Y[n], blobsRuns_length[n]);
 
                     //edit jagged array to single array and to int[]
                     int[] runs_X = new int[(int)RunsAmount[n]], runs_Y = new int[(int)RunsAmount[n]], runLength = new int[(int)RunsAmount[n]];

@@ -55,12 +55,17 @@ namespace Matrox.MatroxImagingLibrary
         public const long M_MAX_PIXEL = 31;
         public const long M_MEAN_PIXEL = 32;
 
-        private const long M_LABEL_VALUE = 1;
-        private const long M_NUMBER_OF_RUNS = 55;
-        private const long M_NONZERO = 128;
-        private const long M_ZERO = 256;
-        private const long M_BOX = 257;
-        private const long M_TYPE_MIL_INT = 0x8000000000;
+        public const long M_LABEL_VALUE = 1;
+        public const long M_NUMBER_OF_RUNS = 55;
+        public const long M_BOX = 257;
+
+        //Blob control and its values
+        public const long M_FOREGROUND_VALUE = 4;
+        public const long M_NONZERO = 128;
+        public const long M_ZERO = 256;
+
+        //Added to a feature or passed alone: the result array holds MIL_INTs
+        public const long M_TYPE_MIL_INT = 0x8000000000;
 
         private class Buffer
         {
