@@ -69,7 +69,7 @@ namespace MILBlobs
         public MilBlob(uint lbl, System.Drawing.Rectangle br, PointF cnt, int a)
         {
             //envelope
-            _envelope = new Envelope((double)br.X, (double)br.Y, (double)(br.X + br.Width), (double)(br.Y + br.Height));
+            _envelope = new Envelope(br.X, br.Y, br.X + br.Width, br.Y + br.Height);
 
             Label = lbl;
 
@@ -85,7 +85,7 @@ namespace MILBlobs
         public MilBlob(uint lbl, System.Drawing.Rectangle br, PointF cnt, int a, int mask)
         {
              //envelope
-             _envelope = new Envelope((double)br.X, (double)br.Y, (double)(br.X + br.Width), (double)(br.Y + br.Height));
+             _envelope = new Envelope(br.X, br.Y, br.X + br.Width, br.Y + br.Height);
 
              Label = lbl;
 
